@@ -111,4 +111,66 @@ namespace NordeVik
 		/// <summary>The eMeter</summary>
 		eMeter		= 1
 	}
+
+	/// <summary>
+	/// First byte of every packet: requests go out with SendWrapper, replies come back with
+	/// RecvWrapper.
+	/// </summary>
+	public enum MessageWrapper
+	{
+		SendWrapper	=0xF1,
+		RecvWrapper	=0xF0
+	}
+
+	/// <summary>
+	/// Request types. The Gold requests change or restart the charger.
+	/// </summary>
+	public enum MessageType
+	{
+		GetProgInfo				=0xA0,
+		GetSetupData			=0xA1,
+		SetSetupData			=0xA2,
+		GetHwConfig				=0xA3,
+		SetHwConfig				=0xA4,
+		GetRealtimeClock		=0xA5,
+		SetRealtimeClock		=0xA6,
+		GetChargeRecordHeader	=0xA7,
+		GetChargeRecords		=0xA8,
+		TestChargeRecords		=0xA9,
+		PowerKey				=0xAA,
+		GoldSetRealtimeClock	=0xC0,
+		GoldRebootSystem		=0xC1,
+		GoldDeleteChargeRecords	=0xC2,
+		GoldNewProgHeader		=0xC3,
+		GoldNewProgBlock		=0xC4,
+		GoldNewProgBurn			=0xC5
+	}
+
+	/// <summary>
+	/// Reply types. Settings carries a two-byte length; a block of charge records comes back as
+	/// type 0xB4.
+	/// </summary>
+	public enum ResponseWrapper
+	{
+		GetProgramInfo				=0xB0,
+		Version						=0xB1,
+		HwConfig					=0xB2,
+		ChargeRecordHeader			=0xB3,
+		RCResultGetRealTimeClock	=0xB5,
+		DebugMsg					=0xB6,
+		Ack							=0xBA,
+		Settings					=0xBB,
+		Nack						=0xBF
+	}
+
+	/// <summary>
+	/// The channels a program may offer, with the same bits as ChannelTypes.
+	/// </summary>
+	public enum AuthorizedChannelTypes
+	{
+		Bluetooth_Direct	=0x01,
+		Bluetooth_Gateway	=0x02,
+		Ethernet			=0x04,
+		Serial				=0x08
+	}
 }

@@ -59,9 +59,10 @@ namespace NordeVik
                         FieldsNames.Add(t.Name);
                         FieldInfo tFI = tTmp.GetField(t.Name);
 
-                        // The type name is the first word of the FieldInfo text, so names like
-                        // "Int16" or "System.String" are what the switches below must match.
-                        FieldsTypes.Add(StringUtilities.GetFirstItem(tFI.ToString() , ' '));
+                        // The type name is the first word of the FieldInfo text. Mono writes it
+                        // in full ("System.Int16"), so it is cut to the names the switches below
+                        // match: "Int16" and the like, and "System.String".
+                        FieldsTypes.Add(StringUtilities.GetFirstItem(tFI.ToString() , ' ').Replace("System.", "").Replace("String", "System.String"));
                     }
                 }
 

@@ -54,7 +54,7 @@ namespace Downloader
 				{
 					// Reuse the stored config for this channel only if it still verifies.
 					MyNordeVikChannelConfig = (ChannelConfig)ChannelPrefs[Channel];
-					if (NordeVikChannelBase.VerifyChannelConfig(MyNordeVikChannelConfig, ref ErrorString))
+					if (NordeVikChannelBase.VerifyChannelConfig(MyNordeVikChannelConfig, out ErrorString))
 					{
 						BuildChannel = false;
 					}
@@ -83,7 +83,7 @@ namespace Downloader
 					MyNordeVikChargerConfig = (ChargerConfig)ChargerPrefs[Channel];
 					// The charger config is verified against the channel config chosen above, so
 					// it must follow the channel step.
-					if (NordeVikChannelBase.VerifyChargerConfig(MyNordeVikChannelConfig, MyNordeVikChargerConfig, ref ErrorString))
+					if (NordeVikChannelBase.VerifyChargerConfig(MyNordeVikChannelConfig, MyNordeVikChargerConfig, out ErrorString))
 					{
 						BuildCharger = false;
 					}
