@@ -1077,12 +1077,11 @@ namespace NordeVik
             }
             do // while (ThreadOp != OperationName.Close_Channel)
             {
-                // Monitor.Wait has to be entered before NewOperation pulses. A pulse sent while
-                // this thread is not waiting is lost, and the operation will not run until the
-                // next pulse.
+                // A pulse sent while this thread is not waiting is lost, so the worker waits only
+                // while no operation is pending; one queued before the wait is taken up at once.
                 lock (locker) // wait for signaling from main thread
                 {
-                    Monitor.Wait(locker);
+                    while (m_OperationMode != OperationMode.Pending) Monitor.Wait(locker);
                     ThreadOp = m_OperationName;
                     m_OperationMode = OperationMode.Working;
                 }
