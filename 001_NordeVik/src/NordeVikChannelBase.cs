@@ -1336,6 +1336,10 @@ namespace NordeVik
                     throw;
                 }
             }
+            catch (System.TimeoutException)
+            {
+                // Under Mono, closing the serial port ends the pending read with a timeout.
+            }
             catch (System.ObjectDisposedException exc)
             {
                 if (exc.Message.Contains("Cannot access a disposed object"))
