@@ -53,7 +53,7 @@ namespace NordeVik.Tests
             using (Session s = Charger())
             {
                 TimeRecCharger Set = new TimeRecCharger();
-                Set.hrs = 5; Set.mins = 6; Set.month = 3; Set.day = 4; Set.year = 25;
+                Set.hrs = 5; Set.mins = 6; Set.seconds = 0; Set.month = 3; Set.day = 4; Set.year = 25;
                 s.Run(OperationName.Set_Time, Set);
                 Assert.Equal(ResponseStatus.Ok, s.Channel.m_ResponseStatus);
                 TimeRecCharger Got = (TimeRecCharger)s.Run(OperationName.Get_Time);
@@ -61,7 +61,7 @@ namespace NordeVik.Tests
 
                 s.Channel.m_DeviceType = DeviceTypes.eMeter;
                 TimeRecEMeter SetMeter = new TimeRecEMeter();
-                SetMeter.hrs = 23; SetMeter.mins = 58; SetMeter.month = 2; SetMeter.day = 29; SetMeter.year = 24;
+                SetMeter.hrs = 23; SetMeter.mins = 58; SetMeter.seconds = 0; SetMeter.month = 2; SetMeter.day = 29; SetMeter.year = 24;
                 s.Run(OperationName.Set_Time, SetMeter);
                 TimeRecEMeter GotMeter = (TimeRecEMeter)s.Run(OperationName.Get_Time);
                 Assert.Equal("23:58 2/29/24", GotMeter.hrs + ":" + GotMeter.mins.ToString("00") + " " + GotMeter.month + "/" + GotMeter.day + "/" + GotMeter.year);
@@ -129,7 +129,7 @@ namespace NordeVik.Tests
                     s.Channel.CloneRecvBuffer(out Dump);
                     string Text = Encoding.ASCII.GetString(Dump.Bytes, 0, Dump.Length);
                     Assert.StartsWith("\u00025.20SN00000001", Text);
-                    Assert.Contains("0002", Text.Substring(31, 4));
+                    Assert.Equal("0002", Text.Substring(31, 4));
                     Assert.EndsWith("TEST CHARGE RECORD 2\r\n\u0003", Text);
                 }
             }
@@ -192,11 +192,21 @@ namespace NordeVik.Tests
             using (Session s = Charger())
             using (Process Answer = Process.Start("xdotool", "search --sync --name \"Confirm Flash File\" key Return"))
             {
-                Assert.True(s.Channel.SendTI_Firmware(FilePath));
-                s.Channel.WaitForDone();
-                Assert.Equal(new int[] { 0, 24, 48, 72, 96, 100 }, s.Progress);
-                Assert.Equal(ResponseStatus.Ok, s.Channel.m_ResponseStatus);
-                Assert.Equal(ConnectionState.Channel_Connected, s.Channel.m_ConnectionState);
+                try
+                {
+                    Assert.True(s.Channel.SendTI_Firmware(FilePath));
+                    s.Channel.WaitForDone();
+                    Assert.Equal(new int[] { 0, 24, 48, 72, 96, 100 }, s.Progress);
+                    Assert.Equal(ResponseStatus.Ok, s.Channel.m_ResponseStatus);
+                    Assert.Equal(ConnectionState.Channel_Connected, s.Channel.m_ConnectionState);
+                }
+                finally
+                {
+                    if (!Answer.HasExited)
+                    {
+                        Answer.Kill();
+                    }
+                }
             }
         }
 
