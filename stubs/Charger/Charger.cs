@@ -143,25 +143,22 @@ namespace ChargerStandIn
                     HwConfig = (HWConfig)Load(new HWConfig(), Payload);
                     return Ack(Type);
                 case (byte)MessageType.GetRealtimeClock:
-                    DateTime Now = ClockSetTo + (DateTime.Now - ClockSetAt);
-                    if (HasLength)
-                    {
-                        TimeRecCharger ChargerTime = new TimeRecCharger();
-                        ChargerTime.hrs = (byte)Now.Hour; ChargerTime.mins = (byte)Now.Minute; ChargerTime.seconds = (byte)Now.Second;
-                        ChargerTime.month = (byte)Now.Month; ChargerTime.day = (byte)Now.Day; ChargerTime.year = (byte)(Now.Year % 100);
-                        return Reply((byte)ResponseWrapper.RCResultGetRealTimeClock, Bytes(ChargerTime), true, Seq);
-                    }
-                    TimeRecEMeter MeterTime = new TimeRecEMeter();
-                    MeterTime.hrs = (byte)Now.Hour; MeterTime.mins = (byte)Now.Minute; MeterTime.seconds = (byte)Now.Second;
-                    MeterTime.month = (byte)Now.Month; MeterTime.day = (byte)Now.Day; MeterTime.year = (byte)(Now.Year % 100);
-                    return Reply((byte)ResponseWrapper.RCResultGetRealTimeClock, Bytes(MeterTime), true, Seq);
+                    // Sent without a length by an eMeter, which has its own layout.
+                    SmartObject Time = HasLength ? (SmartObject)new TimeRecCharger() : new TimeRecEMeter();
+                    DateTime Now = ChargerNow();
+                    Time.SetValue("hrs", Now.ToString("HH"));
+                    Time.SetValue("mins", Now.ToString("mm"));
+                    Time.SetValue("seconds", Now.ToString("ss"));
+                    Time.SetValue("month", Now.ToString("MM"));
+                    Time.SetValue("day", Now.ToString("dd"));
+                    Time.SetValue("year", Now.ToString("yy"));
+                    return Reply((byte)ResponseWrapper.RCResultGetRealTimeClock, Bytes(Time), true, Seq);
                 case (byte)MessageType.GoldSetRealtimeClock:
-                    TimeRecCharger NewChargerTime = (TimeRecCharger)Load(new TimeRecCharger(), Payload);
-                    SetClock(NewChargerTime.year, NewChargerTime.month, NewChargerTime.day, NewChargerTime.hrs, NewChargerTime.mins, NewChargerTime.seconds);
-                    return Ack(Type);
                 case (byte)MessageType.SetRealtimeClock:
-                    TimeRecEMeter NewMeterTime = (TimeRecEMeter)Load(new TimeRecEMeter(), Payload);
-                    SetClock(NewMeterTime.year, NewMeterTime.month, NewMeterTime.day, NewMeterTime.hrs, NewMeterTime.mins, NewMeterTime.seconds);
+                    SmartObject NewTime = Load((Type == (byte)MessageType.GoldSetRealtimeClock) ? (SmartObject)new TimeRecCharger() : new TimeRecEMeter(), Payload);
+                    ClockSetTo = new DateTime(2000 + Int32.Parse(NewTime.GetValue("year")), Int32.Parse(NewTime.GetValue("month")), Int32.Parse(NewTime.GetValue("day")),
+                        Int32.Parse(NewTime.GetValue("hrs")), Int32.Parse(NewTime.GetValue("mins")), Int32.Parse(NewTime.GetValue("seconds")));
+                    ClockSetAt = DateTime.Now;
                     return Ack(Type);
                 case (byte)MessageType.GetChargeRecordHeader:
                     CommBuffer Header = new CommBuffer(38);
@@ -223,15 +220,14 @@ namespace ChargerStandIn
             }
         }
 
-        static void SetClock(byte Year, byte Month, byte Day, byte Hours, byte Minutes, byte Seconds)
+        static DateTime ChargerNow()
         {
-            ClockSetTo = new DateTime(2000 + Year, Month, Day, Hours, Minutes, Seconds);
-            ClockSetAt = DateTime.Now;
+            return ClockSetTo + (DateTime.Now - ClockSetAt);
         }
 
         static string HeaderText()
         {
-            DateTime Now = ClockSetTo + (DateTime.Now - ClockSetAt);
+            DateTime Now = ChargerNow();
             return "5.20" + "SN00000001" + Now.ToString("MMddyyHHmmss") + "0000" + Records.Count.ToString("D4") + "0000";
         }
 
@@ -240,7 +236,7 @@ namespace ChargerStandIn
         /// </summary>
         static byte[] NewRecord(int Number)
         {
-            DateTime Now = ClockSetTo + (DateTime.Now - ClockSetAt);
+            DateTime Now = ChargerNow();
             string Text = ("B" + Number.ToString("D9") + "S" + Number.ToString("D9") + "AH0600 V48 SOC090 T025 E00 ").PadRight(47)
                 + Now.ToString("MMddyy") + " TEST CHARGE RECORD " + Number;
             byte[] Record = new byte[125];
