@@ -301,6 +301,7 @@ namespace NordeVik
             if (Params.Contains(tKey) | AddIfNotFound)
             {
                 Params[tKey] = tValue;
+                retVal = true;
             }
 
             return retVal;

@@ -66,6 +66,7 @@ namespace NordeVik
         {
             this.m_LogEvent = null;
             this.m_ChargerResponseObjectEvent = null;
+            this.m_RawResponseBufferEvent = null;
             this.m_ProgressEvent = null;
             this.m_DiscoveryEvent = null;
             this.m_OperationStatus = null;
@@ -1005,6 +1006,7 @@ namespace NordeVik
             else
             {
                 this.m_ResponseStatus = ResponseStatus.TimedOut;
+                this.m_RawMsgType = 0x00;
             }
         }
 
@@ -1089,7 +1091,8 @@ namespace NordeVik
                 DoActualWork(ThreadOp);
                 lock (locker) // signal that we are in the ready state
                 {
-                    m_OperationMode = OperationMode.Done;
+                    // An operation queued while this one ran stays pending for the next wait.
+                    if (m_OperationMode == OperationMode.Working) m_OperationMode = OperationMode.Done;
                 }
                 RaiseOperationStatus(m_OperationName, m_OperationMode);
             }
@@ -1126,7 +1129,7 @@ namespace NordeVik
             {
                 case (byte)ResponseWrapper.Settings:
                     // The second payload byte selects the setup-data layout. Values other than 3,
-                    // 4 or 5 leave m_ResponseObject unchanged, so the previous object is refilled.
+                    // 4 or 5 are refused like an unknown response type.
                     if (this.RecvBuff.Bytes[1] == 5)
                     {
                         m_ResponseObject = new SetupData_v5();
@@ -1138,6 +1141,10 @@ namespace NordeVik
                     else if (this.RecvBuff.Bytes[1] == 3)
                     {
                         m_ResponseObject = new SetupData_v3();
+                    }
+                    else
+                    {
+                        throw new SystemException("Error: Unknown Setup Data Version " + this.RecvBuff.Bytes[1]);
                     }
                     break;
                 case (byte)ResponseWrapper.HwConfig:
@@ -1271,6 +1278,12 @@ namespace NordeVik
                     DbgPrint.IdleMsgWithIdleCount(GetStatusMsg());
                 if (OpMode != OperationMode.Done)
                 {
+                    // On the form's own thread, the worker's Invoke calls must be let through or
+                    // the worker never gets to Done.
+                    if ((m_CallingForm != null) && !m_CallingForm.InvokeRequired)
+                    {
+                        Application.DoEvents();
+                    }
                     System.Threading.Thread.Sleep(10);
                 }
             }
@@ -1556,12 +1569,13 @@ namespace NordeVik
                     FailureCount++;
                     if (FailureCount >= 4)
                     {
+                        m_DoDbgPrint = TempPrintFlag;
                         throw new SystemException("Failed repeatedly sending block number " + BlockIndex);
                     }
                 }
             }
-            // The debug-print setting is put back only on the normal path. If an exception is
-            // thrown it stays off.
+            // The debug-print setting is put back here and before giving up on a block. If another
+            // exception is thrown it stays off.
             m_DoDbgPrint = TempPrintFlag;
 
             // The burn command is sent only after every byte has been acknowledged.
@@ -1582,10 +1596,11 @@ namespace NordeVik
             string Buffer = "";
             char Temp;
             bool OperationSuccess = true;
+            FileStream TIFile = null;
 
             try
             {
-                FileStream TIFile = new FileStream(FilePath, FileMode.Open);
+                TIFile = new FileStream(FilePath, FileMode.Open);
                 BinaryReader TIFileReader = new BinaryReader(TIFile);
                 long Length = TIFile.Length;
 
@@ -1651,6 +1666,10 @@ namespace NordeVik
             }
             catch
             {
+                if (TIFile != null)
+                {
+                    TIFile.Close();
+                }
                 OperationSuccess = false;
             }
             return OperationSuccess;

@@ -21,6 +21,8 @@ namespace NordeVik
     {
 
         private string ParaniIPAddress;
+        private string ParaniUser;
+        private string ParaniPassword;
         private TcpClient ParaniDataPort;
         private TcpClient ParaniCtrlPort;
 
@@ -38,6 +40,8 @@ namespace NordeVik
             // Throws if the channel config has no "IP Address" entry, so IntializeChannelConfig
             // must have been applied first.
             ParaniIPAddress = (String)tChannelConfig.Params["IP Address"];
+            ParaniUser = (String)tChannelConfig.Params["User"];
+            ParaniPassword = (String)tChannelConfig.Params["Password"];
             // Discovery is supported here because the bridge can run an inquiry and list nearby
             // devices.
             m_CanDiscover = true;
@@ -46,6 +50,9 @@ namespace NordeVik
         public static void IntializeChannelConfig(ChannelConfig tConfig)
         {
             tConfig.Params.Add("IP Address", "0.0.0.0");
+            // The bridge's login, kept in the channel config so it can be changed.
+            tConfig.Params.Add("User", "admin");
+            tConfig.Params.Add("Password", "admin");
         }
         public static Boolean VerifyChannelConfig_LL(ChannelConfig tConfig, out string FirstBadKey)
         {
@@ -91,15 +98,17 @@ namespace NordeVik
             // The bridge sends a banner first, then asks for the user and the password; each reply
             // is read before the next line is sent so the replies stay in step with the commands.
             ParaniResponse = CtrlRead();
-            CtrlWrite("user admin");
+            CtrlWrite("user " + ParaniUser);
             ParaniResponse = CtrlRead();
-            CtrlWrite("pass admin");
+            CtrlWrite("pass " + ParaniPassword);
             ParaniResponse = CtrlRead();
 
         }
 
         public override void CloseChannel_LL()
         {
+            ParaniDataPort.Close();
+            ParaniCtrlPort.Close();
         }
 
         public override void ConnectCharger_LL(ChargerConfig tCharger)
@@ -119,12 +128,14 @@ namespace NordeVik
 
             // Try to bind - will this timeout?  Will it just do nothing if it is already bound?
             CtrlWrite("bind " + BT_Address + " 8000");
-            // Unlike the steps above, a failure here is not masked, though CtrlRead returns the
-            // "-" reply rather than throwing.
+            // Unlike the steps above, a failure here is not masked: a "-" reply stops the connect
+            // before the data port is opened.
             ParaniResponse = CtrlRead();
+            if (ParaniResponse.StartsWith("-")) { throw (new SystemException("Bind Failed " + ParaniResponse)); }
 
             CtrlWrite("conn (" + BT_Address + ")");
             ParaniResponse = CtrlRead();
+            if (ParaniResponse.StartsWith("-")) { throw (new SystemException("Connect Failed " + ParaniResponse)); }
 
             // We need to wait here for a while so that the unit does not report open before it is!
             Thread.Sleep(4000);
@@ -186,15 +197,15 @@ namespace NordeVik
             CtrlWrite("ngbrh");
             ParaniResponse = CtrlRead();
 
-            // A complete listing ends with "+OK" on its own line; anything else is treated as
-            // failure.
-            if (ParaniResponse.EndsWith(("\r\n+OK")))
+            // A complete listing ends with "+OK" on its own line, which is the whole reply when no
+            // device is in range; anything else is treated as failure.
+            if (ParaniResponse.Equals("+OK") || ParaniResponse.EndsWith(("\r\n+OK")))
             {
                 // Probaly no human names available!
                 bool HasHumanName = !ParaniResponse.Contains("<< UNKNOWN >>");
 
                 // split response into devices
-                string[] DeviceStrings = ParaniResponse.Remove(ParaniResponse.LastIndexOf(("\r\n+OK"))).Replace("\r\n", "\r").Split(('\r'));
+                string[] DeviceStrings = ParaniResponse.Remove(ParaniResponse.LastIndexOf(("+OK"))).Replace("\r\n", "\r").Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
                 // Each one of these is a possible device .. but we need to check the service 0x000000 to find out
                 foreach (string DevStr in DeviceStrings )
@@ -270,8 +281,7 @@ namespace NordeVik
 
         /// <summary>
         /// Reads one reply from the control session. Lines are gathered until a carriage return
-        /// ends a line that holds "+" or "-". Any "+" or "-" counts, including one inside a device
-        /// name.
+        /// ends a line that starts with "+" or "-"; one inside a device name does not count.
         /// </summary>
         public string CtrlRead(bool ErrIsOk)
         {
@@ -298,11 +308,12 @@ namespace NordeVik
                 if (tempChar == '\r')
                 {
 
-                    if (RetVal.Contains("+"))
+                    string Line = RetVal.Substring(RetVal.LastIndexOf('\n') + 1);
+                    if (Line.StartsWith("+"))
                     { // + means OK
                         Looping = false;
                     }
-                    else if (RetVal.Contains("-"))
+                    else if (Line.StartsWith("-"))
                     { // - means NOK
                         Looping = false;
                     }

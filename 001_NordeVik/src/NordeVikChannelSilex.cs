@@ -51,6 +51,8 @@ namespace NordeVik
 
         public override void CloseChannel_LL()
         {
+            SilexDataPort.Close();
+            SilexCtrlPort.Close();
         }
 
         public override void ConnectCharger_LL(ChargerConfig tCharger)
@@ -85,8 +87,8 @@ namespace NordeVik
         }
         
         /// <summary>
-        /// Same reply framing as the bridge channel: lines are read until one holding "+" or "-"
-        /// ends with a carriage return. It relies on SilexCtrlR, which nothing here sets.
+        /// Lines are read until one holding "+" or "-" ends with a carriage return. It relies on
+        /// SilexCtrlR, which nothing here sets.
         /// </summary>
         public string CtrlRead()
         {

@@ -85,8 +85,6 @@ namespace NordeVik
             FieldInfo tFI = this.GetType().GetField(FieldName);
             String tTmpType = FieldsTypes[tIndex];
 
-            // Only the numeric types can be set; Boolean and string fields are ignored without
-            // error.
             switch (tTmpType)
             {
                 case "Int32":
@@ -104,6 +102,13 @@ namespace NordeVik
                 case "Byte":
                     Byte tB = Byte.Parse(NewValue);
                     tFI.SetValue(this, tB);
+                    break;
+                case "Boolean":
+                    Boolean tBool = Boolean.Parse(NewValue);
+                    tFI.SetValue(this, tBool);
+                    break;
+                case "System.String":
+                    tFI.SetValue(this, NewValue);
                     break;
                 default:
                     break;

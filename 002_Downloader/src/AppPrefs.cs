@@ -64,9 +64,8 @@ namespace Downloader
 					MyNordeVikChannelConfig = NordeVikChannelBase.BuildChannelConfig(Channel);
 					((BaseConfig)MyNordeVikChannelConfig).EditParmIfFound("IP Address", "10.0.0.205");
 
-					// A failed stored entry is still in the table, so Add throws on its duplicate
-					// key.
-					ChannelPrefs.Add(Channel, MyNordeVikChannelConfig);
+					// A failed stored entry is still in the table, so it is replaced.
+					ChannelPrefs[Channel] = MyNordeVikChannelConfig;
 				}
 
 				// Verify the preferences
@@ -94,9 +93,8 @@ namespace Downloader
 					((BaseConfig)MyNordeVikChargerConfig).EditParmIfFound("IP Address", "10.0.0.110");
 					((BaseConfig)MyNordeVikChargerConfig).EditParmIfFound("Bluetooth Address", "00:A0:96:1C:B8:BC");
 
-					// Add throws if a stored entry failed verification, since its key is still
-					// present.
-					ChargerPrefs.Add(Channel, MyNordeVikChargerConfig);
+					// A stored entry that failed verification is replaced.
+					ChargerPrefs[Channel] = MyNordeVikChargerConfig;
 				}
 			}
 		}

@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using NordeVik;
 using Xunit;
 
@@ -76,11 +78,41 @@ namespace NordeVik.Tests
                 HWConfig Config = (HWConfig)((HWConfig)s.Run(OperationName.Get_Hw_Config)).Clone();
                 Config.max_kw_index = (short)((Config.max_kw_index + 1) % 8);
                 Config.serial_number = 70000 + Config.max_kw_index;
-                s.Run(OperationName.Set_Hw_Config, Config);
+                s.Channel.NewOperation(OperationName.Set_Hw_Config, Config);
+                // A Get queued while the Set still runs is run after it.
+                while (s.Channel.m_OperationMode != OperationMode.Working)
+                {
+                    Thread.Sleep(1);
+                }
+                Thread.Sleep(500);
                 HWConfig Got = (HWConfig)s.Run(OperationName.Get_Hw_Config);
                 Assert.Equal(Config.max_kw_index, Got.max_kw_index);
                 Assert.Equal(Config.serial_number, Got.serial_number);
             }
+        }
+
+        [Fact]
+        public void ResponseIsWaitedForOnTheFormThread()
+        {
+            Session s = Charger();
+            object Got = null;
+            Thread Ui = new Thread(delegate()
+            {
+                using (Form Owner = new Form())
+                {
+                    IntPtr Handle = Owner.Handle;
+                    s.Channel.SetForm(Owner);
+                    s.Channel.NewOperation(OperationName.Get_Info);
+                    Got = s.Channel.GetResponseObject();
+                    s.Channel.SetForm(null);
+                }
+            });
+            Ui.SetApartmentState(ApartmentState.STA);
+            Ui.IsBackground = true;
+            Ui.Start();
+            Assert.True(Ui.Join(10000));
+            Assert.IsType<ProgInfoRec>(Got);
+            s.Dispose();
         }
 
         [Fact]
@@ -273,6 +305,27 @@ namespace NordeVik.Tests
         public void BluetoothGateway()
         {
             Talk(new Session("Bluetooth Gateway", "IP Address=127.0.0.1", "Bluetooth Address=PWG01(00:A0:96:1C:B8:BC)"), "PWG01(00:A0:96:1C:B8:BC)");
+            // The bridge refuses to bind a device that is no charger, so no charger is connected.
+            using (Session s = new Session("Bluetooth Gateway", "IP Address=127.0.0.1", "Bluetooth Address=MY-PHONE(00:1B:63:84:45:E6)").Connect())
+            {
+                Assert.Equal(ConnectionState.Channel_Connected, s.Channel.m_ConnectionState);
+                Assert.Equal(ResponseStatus.TimedOut, s.Channel.m_ResponseStatus);
+            }
+        }
+
+        [Fact]
+        public void GatewayLogsInAsSetFindsNoneAndClosesItsSession()
+        {
+            using (FakeBridge Bridge = new FakeBridge())
+            {
+                Session s = new Session("Bluetooth Gateway", "IP Address=127.0.0.2", "User=op", "Password=secret");
+                s.Run(OperationName.Discover);
+                s.Channel.CloseChannel();
+                s.Channel.WaitForDone();
+                Assert.True(Bridge.Closed.WaitOne(5000));
+                Assert.Equal(new string[] { "user op", "pass secret", "pinq on", "ngbrh", "pinq off" }, Bridge.Commands);
+                Assert.DoesNotContain(s.Logs, l => l.StartsWith("Error"));
+            }
         }
 
         [Fact]

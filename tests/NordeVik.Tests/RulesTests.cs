@@ -195,6 +195,9 @@ namespace NordeVik.Tests
             Header.FromBytes(Text("5.20SN000000011214261805070000001200FF", 38));
             Assert.Equal("0012", Header.record_count);
             Assert.Equal("00FF", Header.battery_cut_off);
+            string Changed = "";
+            Header.FromXML("<chargerecordheader>\r\n<record_count>0013<\\record_count>\r\n<\\chargerecordheader>\r\n", CopyTypes.Clone, ref Changed);
+            Assert.Equal("0013", Header.record_count);
 
             ProgInfoRec Info = new ProgInfoRec();
             Info.FromBytes(Text("0007055.20CHARGER", 20));
@@ -233,7 +236,7 @@ namespace NordeVik.Tests
             string FirstBadKey;
             Assert.Equal(0, NordeVikChannelBase.BuildChannelConfig("Ethernet").ParamCount());
             ChannelConfig Gateway = NordeVikChannelBase.BuildChannelConfig("Bluetooth_Gateway");
-            Assert.Equal("IP Address - 0.0.0.0", Gateway.ToString());
+            Assert.Equal("IP Address - 0.0.0.0, User - admin, Password - admin", Gateway.ToString());
             Assert.True(NordeVikChannelBase.VerifyChannelConfig(Gateway, out FirstBadKey));
             Gateway.EditParmIfFound("IP Address", "1.2.3");
             Assert.False(NordeVikChannelBase.VerifyChannelConfig(Gateway, out FirstBadKey));
@@ -280,7 +283,7 @@ namespace NordeVik.Tests
                 File.Delete(Prefs.NonWritableItems.PrefFIlePathAndName);
                 Assert.False(BaseAppPrefs.Load(ref Prefs));
                 Assert.Equal("IP Address - 10.0.0.110", Prefs.ChargerPrefs["Ethernet"].ToString());
-                Assert.Equal("IP Address - 10.0.0.205", Prefs.ChannelPrefs["Bluetooth Gateway"].ToString());
+                Assert.Equal("IP Address - 10.0.0.205, User - admin, Password - admin", Prefs.ChannelPrefs["Bluetooth Gateway"].ToString());
                 Prefs.FirmwareFilePath = "/tmp/a.fxh";
                 ((BaseConfig)Prefs.ChargerPrefs["Serial"]).EditParmIfFound("Com Port", "/dev/ttyS1");
                 BaseAppPrefs.Save(Prefs);
@@ -290,6 +293,15 @@ namespace NordeVik.Tests
                 Assert.Equal("/tmp/a.fxh", Loaded.FirmwareFilePath);
                 Assert.Equal("Com Port - /dev/ttyS1", Loaded.ChargerPrefs["Serial"].ToString());
                 Assert.Equal(Prefs.NonWritableItems.PrefFIlePathAndName, Loaded.NonWritableItems.PrefFIlePathAndName);
+
+                // Stored configs that no longer pass their checks are built anew.
+                ((BaseConfig)Loaded.ChannelPrefs["Bluetooth Gateway"]).EditParmIfFound("IP Address", "1.2.3");
+                ((BaseConfig)Loaded.ChargerPrefs["Serial"]).EditParmIfFound("Com Port", "ttyS1");
+                BaseAppPrefs.Save(Loaded);
+                AppPrefs Rebuilt = new AppPrefs("NordeVik", "PrefsTest", "Test.prefs");
+                Assert.True(BaseAppPrefs.Load(ref Rebuilt));
+                Assert.Equal("IP Address - 10.0.0.205, User - admin, Password - admin", Rebuilt.ChannelPrefs["Bluetooth Gateway"].ToString());
+                Assert.Equal("Com Port - COM1", Rebuilt.ChargerPrefs["Serial"].ToString());
             }
             finally
             {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using NordeVik;
 
@@ -141,6 +142,59 @@ namespace NordeVik.Tests
             byte[] Bytes = new byte[Buffer.Length];
             Array.Copy(Buffer.Bytes, Bytes, Buffer.Length);
             return Bytes;
+        }
+
+        public void Dispose()
+        {
+            Listener.Stop();
+        }
+    }
+
+    /// <summary>
+    /// A bridge control session on 127.0.0.2:2525 that answers "+OK" to its banner and to every
+    /// command, with no device in range; it keeps the commands and sets Closed when the other end
+    /// closes.
+    /// </summary>
+    public class FakeBridge : IDisposable
+    {
+        TcpListener Listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 2525);
+        public List<string> Commands = new List<string>();
+        public ManualResetEvent Closed = new ManualResetEvent(false);
+
+        public FakeBridge()
+        {
+            Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            Listener.Start();
+            Thread Serve = new Thread(delegate()
+            {
+                try
+                {
+                    using (TcpClient Client = Listener.AcceptTcpClient())
+                    {
+                        byte[] Ok = Encoding.ASCII.GetBytes("+OK\r\n");
+                        string Line = "";
+                        int Char;
+                        Client.GetStream().Write(Ok, 0, Ok.Length);
+                        while ((Char = Client.GetStream().ReadByte()) >= 0)
+                        {
+                            if (Char != '\r')
+                            {
+                                Line += (char)Char;
+                                continue;
+                            }
+                            Commands.Add(Line);
+                            Line = "";
+                            Client.GetStream().Write(Ok, 0, Ok.Length);
+                        }
+                        Closed.Set();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            });
+            Serve.IsBackground = true;
+            Serve.Start();
         }
 
         public void Dispose()
