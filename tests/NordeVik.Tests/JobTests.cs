@@ -100,6 +100,7 @@ namespace NordeVik.Tests
             {
                 using (Form Owner = new Form())
                 {
+                    // The window is made here, so this thread is the one the worker's Invoke calls wait on.
                     IntPtr Handle = Owner.Handle;
                     s.Channel.SetForm(Owner);
                     s.Channel.NewOperation(OperationName.Get_Info);
