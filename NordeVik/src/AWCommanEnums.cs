@@ -93,7 +93,7 @@ namespace NordeVik
 	public enum CopyTypes
 	{
 		/// <summary>
-		/// IncludeElement compares these as integers, so the numeric values set which fields are
+		/// IncludeElement compares these by value, so the numeric values set which fields are
 		/// copied. Clone is 0 and Reload is 1.
 		/// </summary>
 		Clone			=0,

@@ -895,9 +895,9 @@ namespace NordeVik
             }
 
             // A type byte found by LookupRemainingPacketLength carries a fixed tail length; any
-            // other type returns 0 and carries its own length field, read next. Type 0xBB has a
+            // other type returns 0 and carries its own length field, read next. Settings (0xBB) has a
             // two-byte big-endian length, every other such type one byte. Either way 2 is added
-            // for the trailing checksum, so a 0xBB packet with length bytes 0x01 0x02 reads 258 +
+            // for the trailing checksum, so a Settings packet with length bytes 0x01 0x02 reads 258 +
             // 2 = 260 more bytes.
             if (ReadOkay && (OriginalChecksumLength == 0))
             {
@@ -905,7 +905,7 @@ namespace NordeVik
                 gotLength = true;
 
                 // read the 1 or 2 bytes in the message length (v5.2 is two bytes)
-                if (MessageTypeByte == 0xBB)
+                if (MessageTypeByte == (byte)ResponseWrapper.Settings)
                 {
                     // v5.2 is two bytes
                     ReadOkay = this.ReadXBytes(3);
@@ -918,7 +918,7 @@ namespace NordeVik
                 // break the string into 2 numbers
                 if (ReadOkay)
                 {
-                    if (MessageTypeByte == 0xBB)
+                    if (MessageTypeByte == (byte)ResponseWrapper.Settings)
                     {
                         // v5.2 is two bytes
                         OriginalChecksumLength = ((this.RecvBuff.GetByte(3) * 256) + this.RecvBuff.GetByte(4)) + 2;
@@ -949,7 +949,7 @@ namespace NordeVik
             // remove the 0xF0 & command type
             if (gotLength)
             {
-                if (MessageTypeByte == 0xBB)
+                if (MessageTypeByte == (byte)ResponseWrapper.Settings)
                 {
                     this.RecvBuff.RemoveStart(5);
                 }
@@ -1171,7 +1171,7 @@ namespace NordeVik
                     m_ResponseObject = new ProgInfoRec();
                     break;
 
-                case 177:
+                case (byte)ResponseWrapper.Version:
                 case 180:
                 case 183:
                 case 184:

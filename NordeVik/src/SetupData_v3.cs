@@ -225,19 +225,19 @@ namespace NordeVik
 
         public override Boolean IncludeElement(String tName, CopyTypes CopyLevel)
         {
-            // Below copy level 1, calibration and seq_bt fields are also left out on import, in
+            // Below Reload, calibration and seq_bt fields are also left out on import, in
             // addition to what the base class leaves out.
             Boolean b0 = !base.IncludeElement(tName, CopyLevel);
 
-            Boolean b1 = tName.Equals("cal_factor_a_amps") && ((int)CopyLevel < 1);
-            Boolean b2 = tName.Equals("cal_factor_a_volts") && ((int)CopyLevel < 1);
+            Boolean b1 = tName.Equals("cal_factor_a_amps") && (CopyLevel < CopyTypes.Reload);
+            Boolean b2 = tName.Equals("cal_factor_a_volts") && (CopyLevel < CopyTypes.Reload);
 
-            Boolean b3 = tName.Equals("cal_factor_b_amps") && ((int)CopyLevel < 1);
-            Boolean b4 = tName.Equals("cal_factor_b_volts") && ((int)CopyLevel < 1);
+            Boolean b3 = tName.Equals("cal_factor_b_amps") && (CopyLevel < CopyTypes.Reload);
+            Boolean b4 = tName.Equals("cal_factor_b_volts") && (CopyLevel < CopyTypes.Reload);
 
-            Boolean b5 = tName.Equals("seq_bt_high") && ((int)CopyLevel < 1);
-            Boolean b6 = tName.Equals("seq_bt_med") && ((int)CopyLevel < 1);
-            Boolean b7 = tName.Equals("seq_bt_low") && ((int)CopyLevel < 1);
+            Boolean b5 = tName.Equals("seq_bt_high") && (CopyLevel < CopyTypes.Reload);
+            Boolean b6 = tName.Equals("seq_bt_med") && (CopyLevel < CopyTypes.Reload);
+            Boolean b7 = tName.Equals("seq_bt_low") && (CopyLevel < CopyTypes.Reload);
 
             return !(b0 | b1 | b2 | b3 | b4 | b5 | b6 | b7);
         }

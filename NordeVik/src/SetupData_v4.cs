@@ -181,43 +181,43 @@ namespace NordeVik
 			{
 				return false;
 			}
-			// The calibration and sequencer fields are copied only at CopyLevel 1 or higher, so a
+			// The calibration and sequencer fields are copied only at Reload or higher, so a
 			// Clone (0) never carries them.
-			if ((tName.Equals("cal_factor_a_amps")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_a_amps")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("cal_factor_a_volts")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_a_volts")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("cal_factor_b_amps")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_b_amps")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("cal_factor_b_volts")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_b_volts")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("seq_bt_high")) && ((int)CopyLevel<1))
+			if ((tName.Equals("seq_bt_high")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("seq_bt_med")) && ((int)CopyLevel<1))
+			if ((tName.Equals("seq_bt_med")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("seq_bt_low")) && ((int)CopyLevel<1))
+			if ((tName.Equals("seq_bt_low")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			// delay_start_on and electrolyte_cutoff need CopyLevel above 1. No CopyTypes value is
-			// above 1, so these two fields are never included.
-			if ((tName.Equals("delay_start_on")) && !((int)CopyLevel>1))
+			// delay_start_on and electrolyte_cutoff need CopyLevel above Reload. No CopyTypes value is
+			// above Reload, so these two fields are never included.
+			if ((tName.Equals("delay_start_on")) && !(CopyLevel>CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("electrolyte_cutoff")) && !((int)CopyLevel>1))
+			if ((tName.Equals("electrolyte_cutoff")) && !(CopyLevel>CopyTypes.Reload))
 			{
 				return false;
 			}

@@ -180,41 +180,41 @@ namespace NordeVik
 				return false;
 			}
 			// The calibration and sequencer fields are left out of a Clone (CopyLevel 0).
-			if ((tName.Equals("cal_factor_a_amps")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_a_amps")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("cal_factor_a_volts")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_a_volts")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("cal_factor_b_amps")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_b_amps")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("cal_factor_b_volts")) && ((int)CopyLevel<1))
+			if ((tName.Equals("cal_factor_b_volts")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("seq_bt_high")) && ((int)CopyLevel<1))
+			if ((tName.Equals("seq_bt_high")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("seq_bt_med")) && ((int)CopyLevel<1))
+			if ((tName.Equals("seq_bt_med")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("seq_bt_low")) && ((int)CopyLevel<1))
+			if ((tName.Equals("seq_bt_low")) && (CopyLevel<CopyTypes.Reload))
 			{
 				return false;
 			}
-			// Needs CopyLevel above 1, which no CopyTypes value has, so these fields are always
+			// Needs CopyLevel above Reload, which no CopyTypes value has, so these fields are always
 			// excluded.
-			if ((tName.Equals("delay_start_on")) && !((int)CopyLevel>1))
+			if ((tName.Equals("delay_start_on")) && !(CopyLevel>CopyTypes.Reload))
 			{
 				return false;
 			}
-			if ((tName.Equals("electrolyte_cutoff")) && !((int)CopyLevel>1))
+			if ((tName.Equals("electrolyte_cutoff")) && !(CopyLevel>CopyTypes.Reload))
 			{
 				return false;
 			}

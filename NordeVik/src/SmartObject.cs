@@ -261,13 +261,13 @@ namespace NordeVik
         }
 
         /// <summary>
-        /// Copy levels 0 and 1 leave out version and checksum, so an imported file cannot overwrite
+        /// Clone and Reload leave out version and checksum, so an imported file cannot overwrite
         /// them.
         /// </summary>
         public virtual Boolean IncludeElement(String tName, CopyTypes CopyLevel)
         {
-            Boolean b1 = tName.Equals("version") && ((int)CopyLevel <= 1);
-            Boolean b2 = tName.Equals("checksum") && ((int)CopyLevel <= 1);
+            Boolean b1 = tName.Equals("version") && (CopyLevel <= CopyTypes.Reload);
+            Boolean b2 = tName.Equals("checksum") && (CopyLevel <= CopyTypes.Reload);
 
             return !(false || b1 || b2);
         }
