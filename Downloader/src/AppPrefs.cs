@@ -62,7 +62,7 @@ namespace Downloader
 				if (BuildChannel)
 				{
 					MyNordeVikChannelConfig = NordeVikChannelBase.BuildChannelConfig(Channel);
-					((BaseConfig)MyNordeVikChannelConfig).EditParmIfFound("IP Address", "10.0.0.205");
+					MyNordeVikChannelConfig.EditParmIfFound("IP Address", "10.0.0.205");
 
 					// A failed stored entry is still in the table, so it is replaced.
 					ChannelPrefs[Channel] = MyNordeVikChannelConfig;
@@ -90,8 +90,8 @@ namespace Downloader
 				if (BuildCharger)
 				{
 					MyNordeVikChargerConfig = NordeVikChannelBase.BuildChargerConfig(MyNordeVikChannelConfig);
-					((BaseConfig)MyNordeVikChargerConfig).EditParmIfFound("IP Address", "10.0.0.110");
-					((BaseConfig)MyNordeVikChargerConfig).EditParmIfFound("Bluetooth Address", "00:A0:96:1C:B8:BC");
+					MyNordeVikChargerConfig.EditParmIfFound("IP Address", "10.0.0.110");
+					MyNordeVikChargerConfig.EditParmIfFound("Bluetooth Address", "00:A0:96:1C:B8:BC");
 
 					// A stored entry that failed verification is replaced.
 					ChargerPrefs[Channel] = MyNordeVikChargerConfig;

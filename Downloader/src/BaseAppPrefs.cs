@@ -69,10 +69,9 @@ namespace Downloader
 				BinaryFormatter bf1 = new BinaryFormatter();
 
 				// Get the file version number
-				AppPrefs fPref = new AppPrefs();
 				// The whole object is read once only to compare FileVersion, then the file is read
 				// again into tPref.
-				fPref = (AppPrefs)bf1.Deserialize(fs);
+				AppPrefs fPref = (AppPrefs)bf1.Deserialize(fs);
 				fs.Close();
 
 				// Only load if it is the same file version

@@ -196,7 +196,7 @@ namespace Downloader
 					break;
 				case OperationName.Send_Key:
 				case OperationName.Add_Test_Charge_Records:
-					Channel.NewOperation(Op, (object)Int16.Parse(Value));
+					Channel.NewOperation(Op, Int16.Parse(Value));
 					break;
 				case OperationName.Send_Raw_Buffer:
 					// Hex bytes: the message type, then the payload.

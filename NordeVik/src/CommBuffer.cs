@@ -96,7 +96,7 @@ namespace NordeVik
             {
                 for (int i = 0; i < HowManyZeros; i++)
                 {
-                    Bytes[Length++] = (byte)0;
+                    Bytes[Length++] = 0;
                 }
             }
         }
@@ -127,7 +127,7 @@ namespace NordeVik
         {
             // The last two bytes form a little-endian value: with ... 0x34 0x12 at the end, it
             // returns 0x1234.
-            UInt16 RetVal = (UInt16)(((UInt16)Bytes[(Length - 1)]) * 256 + ((UInt16)Bytes[(Length - 2)]) & 0x0000FFFF);
+            UInt16 RetVal = (UInt16)(Bytes[Length - 1] * 256 + Bytes[Length - 2]);
             Length -= 2;
             return RetVal;
         }

@@ -794,7 +794,7 @@ namespace NordeVik
             }
 
             this.SendBuff.Add((byte)MessageWrapper.SendWrapper);
-            this.SendBuff.Add((byte)MessageType);
+            this.SendBuff.Add(MessageType);
             if (IncludeLength)
             {
                 // MsgNum increments on every request that carries a length, and the cast keeps
@@ -823,7 +823,7 @@ namespace NordeVik
             StreamReadClear();
 
             this.SendBuff.Add((byte)MessageWrapper.SendWrapper);
-            this.SendBuff.Add((byte)MessageType);
+            this.SendBuff.Add(MessageType);
             if (IncludeLength)
             {
                 this.SendBuff.Add((byte)MsgNum++);
@@ -1228,7 +1228,7 @@ namespace NordeVik
         {
             this.WaitForDone();
 
-            return (object)m_ResponseObject;
+            return m_ResponseObject;
         }
 
         public void NewOperation(OperationName NewOp, object GenericObject)
@@ -1251,7 +1251,7 @@ namespace NordeVik
         public void NewOperation(OperationName NewOp, byte MessageType, CommBuffer tCommBuffer)
         {
             m_RawMsgType = MessageType;
-            NewOperation(NewOp, (object)tCommBuffer);
+            NewOperation(NewOp, tCommBuffer);
         }
 
         public void NewOperation(OperationName NewOp)
@@ -1459,7 +1459,7 @@ namespace NordeVik
                     ResponseCounter = 0; // reset timeout
                     // If SpecificChar is nonzero, non-matching bytes are skipped and do not count
                     // toward Length. This is how RecvResponse hunts for the wrapper byte.
-                    if ((SpecificChar == (char)0x00) || (ThisChar == SpecificChar))
+                    if ((SpecificChar == 0x00) || (ThisChar == SpecificChar))
                     {
                         RecvBuff.Add(ThisChar);
                     }
@@ -1495,7 +1495,7 @@ namespace NordeVik
 
         public bool ReadXBytes(long Length)
         {
-            return ReadXBytes(Length, (byte)0x00, MaxNumNoResponse);
+            return ReadXBytes(Length, 0x00, MaxNumNoResponse);
         }
 
         protected void SendTI_Firmware_LL()
@@ -1639,7 +1639,6 @@ namespace NordeVik
                 {
                     throw new SystemException("Bad File Length");
                 }
-                m_FirmwareBuff.Code.CalculateCRC();
                 if (m_FirmwareBuff.Code.CalculateCRC() != m_FirmwareBuff.ProgChecksum)
                 {
                     throw new SystemException("Bad File Checksum");

@@ -199,13 +199,13 @@ namespace NordeVik
 
             // A complete listing ends with "+OK" on its own line, which is the whole reply when no
             // device is in range; anything else is treated as failure.
-            if (ParaniResponse.Equals("+OK") || ParaniResponse.EndsWith(("\r\n+OK")))
+            if (ParaniResponse.Equals("+OK") || ParaniResponse.EndsWith("\r\n+OK"))
             {
                 // Probaly no human names available!
                 bool HasHumanName = !ParaniResponse.Contains("<< UNKNOWN >>");
 
                 // split response into devices
-                string[] DeviceStrings = ParaniResponse.Remove(ParaniResponse.LastIndexOf(("+OK"))).Replace("\r\n", "\r").Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] DeviceStrings = ParaniResponse.Remove(ParaniResponse.LastIndexOf("+OK")).Replace("\r\n", "\r").Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
                 // Each one of these is a possible device .. but we need to check the service 0x000000 to find out
                 foreach (string DevStr in DeviceStrings )
@@ -360,12 +360,9 @@ namespace NordeVik
             // The bridge treats a carriage return as the end of a command.
             Command = Command + CRChar.ToString();
 
-            char[] tmpBuffer;
-            tmpBuffer = Command.ToCharArray();
-
             // Sent as characters through the BinaryWriter's encoding, so the command text should
             // stay plain ASCII.
-            ParaniCtrlW.Write(tmpBuffer);
+            ParaniCtrlW.Write(Command.ToCharArray());
         }
     }
 }

@@ -148,10 +148,7 @@ namespace NordeVik
 
             Command = Command + CRChar.ToString();
 
-            char[] tmpBuffer;
-            tmpBuffer = Command.ToCharArray();
-
-            SilexCtrlW.Write(tmpBuffer);
+            SilexCtrlW.Write(Command.ToCharArray());
 
         }
 

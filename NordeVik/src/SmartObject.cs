@@ -44,16 +44,12 @@ namespace NordeVik
             if (FieldsList.Count == 0)
             {
                 Type tTmp = GetType();
-                MemberInfo[] ts;
-
-                ts = tTmp.GetMembers();
-
-                foreach (MemberInfo t in ts)
+                foreach (MemberInfo t in tTmp.GetMembers())
                 {
                     // Only fields declared on the most derived type are kept, so fields from an
                     // in-between base class are left out. The order is the order reflection
                     // returns.
-                    if ((t.MemberType.ToString() == "Field") && (t.DeclaringType == tTmp))
+                    if ((t.MemberType == MemberTypes.Field) && (t.DeclaringType == tTmp))
                     {
                         FieldsList.Add(t);
                         FieldsNames.Add(t.Name);
@@ -88,24 +84,19 @@ namespace NordeVik
             switch (tTmpType)
             {
                 case "Int32":
-                    int tI32 = Int32.Parse(NewValue);
-                    tFI.SetValue(this, tI32);
+                    tFI.SetValue(this, Int32.Parse(NewValue));
                     break;
                 case "Int16":
-                    Int16 tI16 = Int16.Parse(NewValue);
-                    tFI.SetValue(this, tI16);
+                    tFI.SetValue(this, Int16.Parse(NewValue));
                     break;
                 case "UInt16":
-                    UInt16 tUI16 = UInt16.Parse(NewValue);
-                    tFI.SetValue(this, tUI16);
+                    tFI.SetValue(this, UInt16.Parse(NewValue));
                     break;
                 case "Byte":
-                    Byte tB = Byte.Parse(NewValue);
-                    tFI.SetValue(this, tB);
+                    tFI.SetValue(this, Byte.Parse(NewValue));
                     break;
                 case "Boolean":
-                    Boolean tBool = Boolean.Parse(NewValue);
-                    tFI.SetValue(this, tBool);
+                    tFI.SetValue(this, Boolean.Parse(NewValue));
                     break;
                 case "System.String":
                     tFI.SetValue(this, NewValue);
@@ -156,8 +147,7 @@ namespace NordeVik
                     RetVal = tBool.ToString();
                     break;
                 case "System.String":
-                    String tStr = (String)tFI.GetValue(this);
-                    RetVal = tStr;
+                    RetVal = (String)tFI.GetValue(this);
                     break;
                 default:
                     break;
@@ -187,15 +177,15 @@ namespace NordeVik
                 {
                     case "Int32":
                         Int32 tI32 = 0;
-                        tI32 += (Int32)Buffer.Bytes[Index++];
-                        tI32 += (Int32)Buffer.Bytes[Index++] << 8;
-                        tI32 += (Int32)Buffer.Bytes[Index++] << 16;
-                        tI32 += (Int32)Buffer.Bytes[Index++] << 24;
+                        tI32 += Buffer.Bytes[Index++];
+                        tI32 += Buffer.Bytes[Index++] << 8;
+                        tI32 += Buffer.Bytes[Index++] << 16;
+                        tI32 += Buffer.Bytes[Index++] << 24;
                         tFI.SetValue(this, tI32);
                         break;
                     case "Int16":
                         Int16 tI16 = 0;
-                        tI16 += (Int16)Buffer.Bytes[Index++];
+                        tI16 += Buffer.Bytes[Index++];
                         // Shifting the high byte into an Int16 overflows for bytes of 0x80 and up.
                         // Under default unchecked arithmetic it wraps to a negative value: bytes
                         // 0x00 0xC2 give -15872.
@@ -204,13 +194,12 @@ namespace NordeVik
                         break;
                     case "UInt16":
                         UInt16 tUI16 = 0;
-                        tUI16 += (UInt16)Buffer.Bytes[Index++];
+                        tUI16 += Buffer.Bytes[Index++];
                         tUI16 += (UInt16)(Buffer.Bytes[Index++] << 8);
                         tFI.SetValue(this, tUI16);
                         break;
                     case "Byte":
-                        Byte tB = Buffer.Bytes[Index++];
-                        tFI.SetValue(this, tB);
+                        tFI.SetValue(this, Buffer.Bytes[Index++]);
                         break;
                     default:
                         break;
@@ -251,8 +240,7 @@ namespace NordeVik
                         Buffer.Bytes[Buffer.Length++] = (byte)((tUI16 & 0xFF00) >> 8);
                         break;
                     case "Byte":
-                        byte tB = (byte)(tFI.GetValue(this));
-                        Buffer.Bytes[Buffer.Length++] = tB;
+                        Buffer.Bytes[Buffer.Length++] = (byte)tFI.GetValue(this);
                         break;
                     default:
                         break;
@@ -269,7 +257,7 @@ namespace NordeVik
             Boolean b1 = tName.Equals("version") && (CopyLevel <= CopyTypes.Reload);
             Boolean b2 = tName.Equals("checksum") && (CopyLevel <= CopyTypes.Reload);
 
-            return !(false || b1 || b2);
+            return !(b1 || b2);
         }
 
         /// <summary>
