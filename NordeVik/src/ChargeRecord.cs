@@ -40,7 +40,7 @@ namespace NordeVik
 		{
 			// 125 bytes are 119 text bytes followed by 6 binary time bytes (hrs, mins, seconds,
 			// month, day, year).
-			if (Buffer.Length!=123+2)
+			if (Buffer.Length!=125)
 			{
 				throw new System.SystemException("Error: ChargeRecord.Buffer != 125("+Buffer.Length+")");
 			}			

@@ -151,20 +151,20 @@ namespace NordeVik
             }
             // Only the first Bluetooth network the manager reports is used.
             m_network = manager.Networks[0];
-            string TempStr = "";
-            // For any other stack, TempStr stays empty and only the version is logged.
+            string StackName = "";
+            // For any other stack, StackName stays empty and only the version is logged.
             switch (Manager.StackID)
             {
                 case StackID.WidComm:
-                    TempStr = "WidComm Bluetooth Stack";
+                    StackName = "WidComm Bluetooth Stack";
                     break;
                 case StackID.Microsoft:
-                    TempStr = "Microsoft Bluetooth Stack";
+                    StackName = "Microsoft Bluetooth Stack";
                     break;
             }
             System.Version libVersion = m_network.StackVersion;
-            TempStr = TempStr + " " + libVersion.ToString();
-            DbgPrint.Msg(TempStr);
+            StackName = StackName + " " + libVersion.ToString();
+            DbgPrint.Msg(StackName);
         }
 
         public override void CloseChannel_LL()

@@ -880,7 +880,7 @@ namespace NordeVik
             bool gotLength = false;
 
             byte MessageTypeByte = 0;
-            long OriginalChecksumLength = 0;
+            long RemainingPacketLength = 0;
 
             RecvBuff.Clear();
             ReadOkay = this.ReadXBytes(1, (byte)MessageWrapper.RecvWrapper);
@@ -891,7 +891,7 @@ namespace NordeVik
             if (ReadOkay)
             {
                 MessageTypeByte = this.RecvBuff.GetByte(1);
-                OriginalChecksumLength = this.LookupRemainingPacketLength(MessageTypeByte);
+                RemainingPacketLength = this.LookupRemainingPacketLength(MessageTypeByte);
             }
 
             // A type byte found by LookupRemainingPacketLength carries a fixed tail length; any
@@ -899,7 +899,7 @@ namespace NordeVik
             // two-byte big-endian length, every other such type one byte. Either way 2 is added
             // for the trailing checksum, so a Settings packet with length bytes 0x01 0x02 reads 258 +
             // 2 = 260 more bytes.
-            if (ReadOkay && (OriginalChecksumLength == 0))
+            if (ReadOkay && (RemainingPacketLength == 0))
             {
                 // we got a packet without a length - go back and add in the size
                 gotLength = true;
@@ -921,12 +921,12 @@ namespace NordeVik
                     if (MessageTypeByte == (byte)ResponseWrapper.Settings)
                     {
                         // v5.2 is two bytes
-                        OriginalChecksumLength = ((this.RecvBuff.GetByte(3) * 256) + this.RecvBuff.GetByte(4)) + 2;
+                        RemainingPacketLength = ((this.RecvBuff.GetByte(3) * 256) + this.RecvBuff.GetByte(4)) + 2;
                     }
                     else
                     {
                         // older versions are 1 bytes
-                        OriginalChecksumLength = this.RecvBuff.GetByte(3) + 2;
+                        RemainingPacketLength = this.RecvBuff.GetByte(3) + 2;
                     }
                 }
             }
@@ -934,11 +934,11 @@ namespace NordeVik
             // let's read the rest of the message
             if (ReadOkay)
             {
-                ReadOkay = this.ReadXBytes(OriginalChecksumLength);
+                ReadOkay = this.ReadXBytes(RemainingPacketLength);
             }
 
             ushort OriginalChecksum = 0;
-            if (OriginalChecksumLength >= 2)
+            if (RemainingPacketLength >= 2)
             {
                 // The checksum must come off the buffer before the CRC is computed, because the
                 // CRC covers only the header and payload as they were sent.
@@ -1593,8 +1593,8 @@ namespace NordeVik
         public bool SendTI_Firmware(string FilePath)
         {
             long Count = 0;
-            string Buffer = "";
-            char Temp;
+            string Header = "";
+            char ThisChar;
             bool OperationSuccess = true;
             FileStream TIFile = null;
 
@@ -1605,27 +1605,27 @@ namespace NordeVik
                 long Length = TIFile.Length;
 
                 m_FirmwareBuff.Code = new CommBuffer((int)(Length + 100));
-                Temp = TIFileReader.ReadChar();
-                if (Temp != '{')
+                ThisChar = TIFileReader.ReadChar();
+                if (ThisChar != '{')
                 {
                     throw new SystemException("Bad File Type - Should start with '{'");
                 }
                 Count++;
-                Temp = TIFileReader.ReadChar();
+                ThisChar = TIFileReader.ReadChar();
                 Count++;
-                while (Temp != '}')
+                while (ThisChar != '}')
                 {
-                    Buffer = Buffer + Temp;
-                    Temp = TIFileReader.ReadChar();
+                    Header = Header + ThisChar;
+                    ThisChar = TIFileReader.ReadChar();
                     Count++;
                 }
-                m_FirmwareBuff.ProgLen = Convert.ToInt32(StringUtilities.GetItemX(Buffer, ',', 0));
-                m_FirmwareBuff.ProgChecksum = Convert.ToUInt16(StringUtilities.GetItemX(Buffer, ',', 1));
-                m_FirmwareBuff.FileFormatVersion = Convert.ToInt16(StringUtilities.GetItemX(Buffer, ',', 2));
+                m_FirmwareBuff.ProgLen = Convert.ToInt32(StringUtilities.GetItemX(Header, ',', 0));
+                m_FirmwareBuff.ProgChecksum = Convert.ToUInt16(StringUtilities.GetItemX(Header, ',', 1));
+                m_FirmwareBuff.FileFormatVersion = Convert.ToInt16(StringUtilities.GetItemX(Header, ',', 2));
                 if (m_FirmwareBuff.FileFormatVersion >= 2)
                 {
-                    m_FirmwareBuff.TIProgramVersionStr = StringUtilities.GetItemX(Buffer, ',', 3);
-                    m_FirmwareBuff.TIProgramCompileDate = StringUtilities.GetItemX(Buffer, ',', 4);
+                    m_FirmwareBuff.TIProgramVersionStr = StringUtilities.GetItemX(Header, ',', 3);
+                    m_FirmwareBuff.TIProgramCompileDate = StringUtilities.GetItemX(Header, ',', 4);
                 }
 
                 while (Count < Length)

@@ -286,7 +286,7 @@ namespace NordeVik
         public string CtrlRead(bool ErrIsOk)
         {
             char tempChar;
-            char CRChar = '\n';
+            char LFChar = '\n';
 
             string RetVal = "";
             bool Looping = true;
@@ -323,7 +323,7 @@ namespace NordeVik
                         // We just add what it is gives us (for now) 
                         RetVal += tempChar.ToString();
                         // and add what we need the chatty output
-                        RetVal += CRChar.ToString();
+                        RetVal += LFChar.ToString();
                     }
                 }
 

@@ -93,7 +93,7 @@ namespace NordeVik
         public string CtrlRead()
         {
             char tempChar;
-            char CRChar = '\n';
+            char LFChar = '\n';
 
             string RetVal = "";
             bool Looping = true;
@@ -125,7 +125,7 @@ namespace NordeVik
                         // We just add what it is gives us (for now) 
                         RetVal += tempChar.ToString();
                         // and add what we need the chatty output
-                        RetVal += CRChar.ToString();
+                        RetVal += LFChar.ToString();
                     }
                 }
 

@@ -43,17 +43,17 @@ namespace NordeVik
 
             if (FieldsList.Count == 0)
             {
-                Type tTmp = GetType();
-                foreach (MemberInfo t in tTmp.GetMembers())
+                Type tThisType = GetType();
+                foreach (MemberInfo t in tThisType.GetMembers())
                 {
                     // Only fields declared on the most derived type are kept, so fields from an
                     // in-between base class are left out. The order is the order reflection
                     // returns.
-                    if ((t.MemberType == MemberTypes.Field) && (t.DeclaringType == tTmp))
+                    if ((t.MemberType == MemberTypes.Field) && (t.DeclaringType == tThisType))
                     {
                         FieldsList.Add(t);
                         FieldsNames.Add(t.Name);
-                        FieldInfo tFI = tTmp.GetField(t.Name);
+                        FieldInfo tFI = tThisType.GetField(t.Name);
 
                         // The type name is the first word of the FieldInfo text. Mono writes it
                         // in full ("System.Int16"), so it is cut to the names the switches below
@@ -79,9 +79,8 @@ namespace NordeVik
             // GetField is case-sensitive, so it finds the field only when FieldName matches the
             // declared case. Otherwise tFI is null and the set throws.
             FieldInfo tFI = this.GetType().GetField(FieldName);
-            String tTmpType = FieldsTypes[tIndex];
 
-            switch (tTmpType)
+            switch (FieldsTypes[tIndex])
             {
                 case "Int32":
                     tFI.SetValue(this, Int32.Parse(NewValue));
@@ -171,9 +170,8 @@ namespace NordeVik
             for (int i = 0; i < FieldsList.Count; i++)
             {
                 FieldInfo tFI = this.GetType().GetField(FieldsNames[i]);
-                String tTmpType = FieldsTypes[i];
 
-                switch (tTmpType)
+                switch (FieldsTypes[i])
                 {
                     case "Int32":
                         Int32 tI32 = 0;
@@ -216,9 +214,8 @@ namespace NordeVik
             for (int i = 0; i < FieldsList.Count; i++)
             {
                 FieldInfo tFI = this.GetType().GetField(FieldsNames[i]);
-                String tTmpType = FieldsTypes[i];
 
-                switch (tTmpType)
+                switch (FieldsTypes[i])
                 {
                     case "Int32":
                         Int32 tI32 = (Int32)tFI.GetValue(this);
